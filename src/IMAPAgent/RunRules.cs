@@ -746,7 +746,7 @@ namespace IMAPAgent
 					// comment above warns that this directory may change between runs.
 					if (myDirectory.Length > 0)
 					{
-						myDirectory += "\\";
+						myDirectory += System.IO.Path.DirectorySeparatorChar;
 					}
 
 					//delete it if it exists
