@@ -40,7 +40,8 @@ userdb {
 }
 CONF
 chown -R nobody:nogroup "$dir/mail"
-dovecot -c "$dir/dovecot.conf"
+# Its output goes to its log, so that no pipe of the caller stays open behind it.
+dovecot -c "$dir/dovecot.conf" </dev/null >/dev/null 2>&1
 for i in $(seq 50); do
     (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && { echo "mailserver: dovecot answers on 127.0.0.1:143"; exit 0; }
     sleep 0.2
