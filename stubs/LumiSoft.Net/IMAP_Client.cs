@@ -148,11 +148,14 @@ namespace LumiSoft.Net.IMAP.Client
             return nTotal;
         }
 
-        /// <summary>The raw response listing the UID of each message in the selected folder.</summary>
+        /// <summary>
+        /// The raw response listing the UID of each message in the selected folder, "" for an
+        /// empty folder.
+        /// </summary>
         public string GetUIDs()
         {
             Command("UID FETCH 1:* (UID)", null);
-            return m_response;
+            return m_Lines.Count == 0 ? "" : m_response;
         }
 
         public IMAP_FetchItem[] FetchMessages(int nStart, int nEnd, bool bUid, bool bHeadersOnly, bool bSetSeenFlag)
