@@ -38,7 +38,7 @@ namespace LogThis
         {
             if (level <= GetProfile(profile).LogLevel)
             {
-                Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + level + ": " + message);
+                Write(level.ToString(), message);
             }
         }
 
@@ -56,7 +56,15 @@ namespace LogThis
         public static void LogHeader(elogprofile profile, string message, elogheaderlevel level)
         {
             string sMark = new string('=', 3 - (int)level);
-            Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + level + ": " + sMark + " " + message + " " + sMark);
+            Write(level.ToString(), sMark + " " + message + " " + sMark);
+        }
+
+        /// <summary>
+        /// Writes one line with the date and time and the level before it.
+        /// </summary>
+        private static void Write(string sLevel, string message)
+        {
+            Console.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + sLevel + ": " + message);
         }
     }
 }
