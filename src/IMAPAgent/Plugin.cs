@@ -123,17 +123,17 @@ namespace IMAPAgent
 
             // read response from plugin.
             sCurString = sr.ReadLine();
-            // An empty output stream makes ReadLine return null and ToUpper throw, which this
-            // method does not catch.
-            switch (sCurString.ToUpper())
+            // An empty output stream makes ReadLine return null, which is taken as no match.
+            switch ((sCurString ?? "").ToUpper())
             {
                 case "0":       // Plugin returned result OK not match
                     proc.Close();
                     return 0;
                 case "1":       // Plugin returned result OK match
                     // A match is followed by a second line of colon-separated fields: action, then
-                    // a sub-action and target folder, as in "move:copy:Archive".
-                    sCurString = sr.ReadLine();
+                    // a sub-action and target folder, as in "move:copy:Archive"; a missing line
+                    // counts as empty.
+                    sCurString = sr.ReadLine() ?? "";
                     String[] sTemp = sCurString.Split(new char[] { ':' });
 
                     string sActionType;
@@ -146,9 +146,9 @@ namespace IMAPAgent
                     if (sActionType == RuleAction.delete.ToString())
                         oPat.Action = RuleAction.delete;
                     // For move or copy the second field decides the final action, falling back to
-                    // move, and the third field becomes the target folder; fewer than three fields
-                    // throws out of range.
-                    if (oPat.Action == RuleAction.move || oPat.Action == RuleAction.copy)
+                    // move, and the third field becomes the target folder; with fewer than three
+                    // fields the action and folder are left as they are.
+                    if ((oPat.Action == RuleAction.move || oPat.Action == RuleAction.copy) && sTemp.Length > 2)
                     {
                         switch (sTemp[1])
                         {
@@ -186,8 +186,9 @@ namespace IMAPAgent
         }
 
         /// <summary>
-        /// Sends "logon:server:extra" to the helper and takes all of its standard output as the
-        /// password; returns false on start failure, timeout or empty output.
+        /// Sends "logon:server:extra" to the helper and takes its standard output, less the line
+        /// ending after it, as the password; returns false on start failure, timeout or empty
+        /// output.
         /// </summary>
         public static bool PasswordLookup(string sPluginPath, string sLogon, string sMailServer, string sExtra, ref string sPassword)
         {
@@ -237,12 +238,13 @@ namespace IMAPAgent
             if (!proc.HasExited)
             {
                 proc.Kill();
+                proc.Close();
                 return false;
             }
 
-            // The whole output, including any trailing newline the helper writes, becomes the
+            // The whole output, less the line ending the helper writes after it, becomes the
             // password.
-            sPassword = sr.ReadToEnd();
+            sPassword = sr.ReadToEnd().TrimEnd('\r', '\n');
             if (sPassword == "")
             {
                 sCurString = err.ReadToEnd();

@@ -196,7 +196,7 @@ namespace IMAPAgent
                         if (p.age > 0)
                         {
                             // Checks every remaining message; those that cannot be fetched or have
-                            // no Date header are kept.
+                            // no valid Date header are kept.
                             for(;cnt<uids.Count;cnt++)
                             {
                                 //Looping here over all uids, get date and determine if year ago, delete and update cnt
@@ -216,10 +216,8 @@ namespace IMAPAgent
                                 r = new Regex("Date: ([a-zA-Z]{3}, \\d?\\d [a-zA-Z]{3} \\d+ \\d\\d:\\d\\d:\\d\\d).*");
                                 m = r.Match(tmpstr);
                                 DateTime dt;
-                                if (m.Success)
+                                if (m.Success && DateTime.TryParse(m.Groups[1].Value,System.Globalization.DateTimeFormatInfo.InvariantInfo,System.Globalization.DateTimeStyles.AllowWhiteSpaces,out dt))
                                 {                        
-                                    dt = DateTime.Parse(m.Groups[1].Value,System.Globalization.DateTimeFormatInfo.InvariantInfo,System.Globalization.DateTimeStyles.AllowWhiteSpaces);
-
                                     TimeSpan ts = dt.Subtract(DateTime.Now);
                                     // The age in whole days is absolute, so a future date counts
                                     // as old too; a message is removed only when it is strictly
@@ -328,6 +326,7 @@ namespace IMAPAgent
                     Console.WriteLine (m.Value);
                     Console.WriteLine (m.Length);
                 }
+                m_Conn.Disconnect();
             }
             catch (Exception ex)
             {

@@ -460,13 +460,11 @@ namespace IMAPAgent
 		}
 		
 		/// <summary>
-		/// Returns true when sUID is in the list. For lists longer than ten entries it returns
-		/// false without scanning, so those UIDs are also run through the new-filter pass.
+		/// Returns true when sUID is in the list.
 		/// </summary>
 		private bool isNewMessage(string sUID, ref ArrayList NewUIDs)
 		{
-			if (NewUIDs.Count <= 10)
-				foreach(string s in NewUIDs)
+			foreach(string s in NewUIDs)
 			{
 				if(s == sUID) return true;
 			}
@@ -495,15 +493,15 @@ namespace IMAPAgent
 				// a rule or action needs the body.
 				oMsg = m_Conn.FetchMessages(Convert.ToInt32(sUID),Convert.ToInt32(sUID),true,true,false);
 				
-				// mark current Seen value to maintain when moving the message
-				m_bSeen = !oMsg[0].IsNewMessage;
-				LogThis.Log.LogThis(elogprofile.primary,"ProcessMsg: Message Seen Flag: " + m_bSeen.ToString(), eloglevel.verbose);
-				
 				if (oMsg.Length == 0) // get out immediately if we didn't fetch a message
 				{
 					LogThis.Log.LogThis(elogprofile.primary,"ProcessMsg: Msg.Length = zero, message won't be processed.", eloglevel.warn);
 					return;
 				}
+				
+				// mark current Seen value to maintain when moving the message
+				m_bSeen = !oMsg[0].IsNewMessage;
+				LogThis.Log.LogThis(elogprofile.primary,"ProcessMsg: Message Seen Flag: " + m_bSeen.ToString(), eloglevel.verbose);
 				
 				//get header data and prepare to process message...
 				
@@ -790,6 +788,17 @@ namespace IMAPAgent
 			// unchanged to ProcessMsg.
 			if(iRetCode == 1	)
 			{
+				// The helper may have set a move or copy on a header-only fetch, so the whole
+				// message is fetched before it is appended.
+				if ((oPat.Action == RuleAction.move | oPat.Action == RuleAction.copy) && oMsg[0].HeadersOnly)
+				{
+					oMsg = m_Conn.FetchMessages(Convert.ToInt32(sUID),Convert.ToInt32(sUID),true,false,false);
+					if (oMsg.Length == 0) // get out immediately if we didn't fetch a message
+					{
+						LogThis.Log.LogThis(elogprofile.primary,"RunCustomRule: Rule matched, but fetching message failed.  Rule aborted. ", eloglevel.error);
+						return 0;
+					}
+				}
 				switch (oPat.Action)
 				{
 					case RuleAction.move:
@@ -1133,7 +1142,15 @@ namespace IMAPAgent
 			#endregion
 
 			byte[] oNewMsg = AssembleNewMessage(oMsg);
-			m_Conn.AppendMessage(oPat.MoveTo, oNewMsg);
+			try
+			{
+				m_Conn.AppendMessage(oPat.MoveTo, oNewMsg);
+			}
+			catch(Exception ex)
+			{
+				LogThis.Log.LogThis(elogprofile.primary,"CopyMsg: Message not copied - Failed to append message (" + oPat.MoveTo + "):" + ex.Message, eloglevel.error);
+				return false;
+			}
 			return true;
 		}
 

@@ -52,10 +52,13 @@ namespace IMAPAgent.Tests
             RunAgent(Site(User("h" + t, sCopy)));
             Assert.Single(Fetch("C" + t));
 
+            // With over ten new messages, only the old mail is run again with the added rule.
+            for (int i = 2; i <= 12; i++)
+                Append(S, Message("news " + i));
             RunAgent(Site(User("h" + t, sCopy + Rule(S, "subject", "^news", "move", "M" + t))));
-            Assert.Single(Fetch("C" + t));
+            Assert.Equal(12, Fetch("C" + t).Length);
             Assert.Equal(new[] { "news 1" }, Subjects("M" + t));
-            Assert.Empty(Fetch(S));
+            Assert.Equal(11, Fetch(S).Length);
         }
 
         [Fact]
@@ -64,18 +67,22 @@ namespace IMAPAgent.Tests
             string t = Tag(), S = "S" + t;
             Append(S, Message("first", "MARKER inside"));
             Append(S, Message("second", "nothing"));
+            Append("P" + t, Message("third", "whole body"));
             string sNo = Script("cat >/dev/null\necho 0");
             string sBody = Script("cat >/dev/null\nif grep -q MARKER \"$(dirname \"$0\")/CustomRule.msg\"; then echo 1; echo move:copy:C" + t + "; else echo 0; fi");
 
             RunAgent(Site(User("c" + t,
                 Rule(S, "subject", sNo, "move", "X" + t, "TestType=\"plugin\"")
-                + Rule(S, "body", sBody, "move", "Wrong" + t, "TestType=\"plugin\""))));
+                + Rule(S, "body", sBody, "move", "Wrong" + t, "TestType=\"plugin\""))
+                + User("d" + t, Rule("P" + t, "subject", Script("cat >/dev/null\necho 1\necho move:move:D" + t), "copy", "X" + t, "TestType=\"plugin\""))));
 
             Assert.Equal(new[] { "first" }, Subjects("C" + t));
             Assert.Equal(new[] { "first", "second" }, Subjects(S));
             Assert.Empty(Fetch("X" + t));
             Assert.Empty(Fetch("Wrong" + t));
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(sBody), "CustomRule.msg")));
+            Assert.EndsWith("\r\n\r\nwhole body\r\n", Text(Fetch("D" + t).Single()));
+            Assert.Empty(Fetch("P" + t));
         }
 
         [Fact]
@@ -87,6 +94,7 @@ namespace IMAPAgent.Tests
                 Append("Count" + t, Message(s));
             foreach (string s in new[] { "s1", "s2", "s3" })
                 Append("Size" + t, Message(s));
+            Append("Age" + t, Message("bad date", sDate: "Tue, 01 Jan 2024 10:00:00 +0000"));
             Append("Age" + t, Message("old"));
             Append("Age" + t, Message("new", sDate: sNow));
             int nSize = Message("s1").Length;
@@ -98,7 +106,7 @@ namespace IMAPAgent.Tests
 
             Assert.Equal(new[] { "c3", "c4" }, Subjects("Count" + t));
             Assert.Equal(new[] { "s2", "s3" }, Subjects("Size" + t));
-            Assert.Equal(new[] { "new" }, Subjects("Age" + t));
+            Assert.Equal(new[] { "bad date", "new" }, Subjects("Age" + t));
         }
 
         [Fact]
@@ -133,7 +141,7 @@ namespace IMAPAgent.Tests
         {
             string t = Tag(), S = "S" + t;
             Append(S, Message("pw"));
-            string sHelper = Script("read sLine\n[ \"$sLine\" = \"demo.user:local:x\" ] && printf PASSWORD_PLACEHOLDER");
+            string sHelper = Script("read sLine\n[ \"$sLine\" = \"demo.user:local:x\" ] && echo PASSWORD_PLACEHOLDER");
 
             RunAgent(Site(User("p" + t, Rule(S, "subject", "^pw", "move", "M" + t), "Logon=\"demo.user\" Extra=\"x\""),
                 "<Defaults pwd=\"\" Extra=\"\" PwdPlugin=\"" + sHelper + "\"/>"));

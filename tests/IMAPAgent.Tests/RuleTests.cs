@@ -57,19 +57,21 @@ namespace IMAPAgent.Tests
         }
 
         [Fact]
-        public void HelperAnsweringErrorOrNothingIsNoMatch()
+        public void HelperErrorOrNothingIsNoMatchAndBareMatchKeepsRuleAction()
         {
             string t = Tag(), S = "S" + t;
             Append(S, Message("plug"));
             string sError = Script("cat >/dev/null\necho ERROR\necho broken >&2");
             string sNothing = Script("cat >/dev/null");
+            string sBareMatch = Script("cat >/dev/null\necho 1");
 
             string sOut = RunAgent(Site(User("e" + t,
                 Rule(S, "subject", sError, "move", "X" + t, "TestType=\"plugin\"")
                 + Rule(S, "subject", sNothing, "move", "X" + t, "TestType=\"plugin\"")
-                + Rule(S, "subject", "plug", "copy", "C" + t))));
+                + Rule(S, "subject", sBareMatch, "copy", "C" + t, "TestType=\"plugin\""))), "verbose");
 
             Assert.Contains("error: CustomRule: STDERR: broken", sOut);
+            Assert.DoesNotContain("Plugin Exception", sOut);
             Assert.Empty(Fetch("X" + t));
             Assert.Equal(new[] { "plug" }, Subjects("C" + t));
             Assert.Equal(new[] { "plug" }, Subjects(S));
