@@ -84,7 +84,7 @@ namespace IMAPAgent
                     
                     if (p.age > 0 | p.totalsize > 0 | p.maxcount > 0)
                     {
-                        LogThis.Log.LogThis(LogThis.elogprofile.primary,"ManageFolders: Selecting IMAP folder: " + (string)de.Key, LogThis.eloglevel.verbose);
+                        LogThis.Log.LogThis(LogThis.elogprofile.primary,"ManageFolders: Selecting IMAP folder: " + de.Key, LogThis.eloglevel.verbose);
                         // Size is read only when the folder is freshly selected; if it was already
                         // selected, total_size keeps the value from the earlier folder.
                         if (m_Conn.SelectedFolder!=(string)de.Key)
@@ -107,7 +107,7 @@ namespace IMAPAgent
                         // unless the selected name matches.
                         if (m_curFolder!=(string)de.Key)
                         {
-                            LogThis.Log.LogThis(LogThis.elogprofile.primary, "ManageFolders: Wasn't able to select IMAP mailbox folder: " + (string)de.Key, LogThis.eloglevel.error);
+                            LogThis.Log.LogThis(LogThis.elogprofile.primary, "ManageFolders: Wasn't able to select IMAP mailbox folder: " + de.Key, LogThis.eloglevel.error);
                             continue;
                         }
 

@@ -185,7 +185,7 @@ namespace IMAPAgent
 				string myReply;
 
 				//log this
-				LogThis.Log.LogHeader((elogprofile.primary),"ManageFolders: Connecting to mailserver: (" + m_Server.Host + "), User: ( " + m_User.Logon + ").", elogheaderlevel.Level_2);
+				LogThis.Log.LogHeader(elogprofile.primary,"ManageFolders: Connecting to mailserver: (" + m_Server.Host + "), User: ( " + m_User.Logon + ").", elogheaderlevel.Level_2);
 				
 				// Any connection left from an earlier run is closed so each run logs in fresh.
 				m_Conn.Disconnect();
@@ -222,12 +222,12 @@ namespace IMAPAgent
 				foreach(DictionaryEntry MBDictEntry in m_Dict )
 				{
 					LogThis.Log.LogHeader(elogprofile.primary,"ManageFolders: IMAP Folder: " + MBDictEntry.Key, elogheaderlevel.Level_3);
-					if (oUserHistory.MailFolders[(object)MBDictEntry.Key] == null)
+					if (oUserHistory.MailFolders[MBDictEntry.Key] == null)
 					{
 						//this can happen if this is the first time the agent has run or if the mail admin
 						//has added another mail folder that needs to be sweeped based upon the user's filters and rules
 		
-						oUserHistory.MailFolders.Add((object)MBDictEntry.Key, (object)new MBFolderHistory());
+						oUserHistory.MailFolders.Add(MBDictEntry.Key, new MBFolderHistory());
 					}
 
 					oFolderHistory = (MBFolderHistory)oUserHistory.MailFolders[MBDictEntry.Key];
@@ -326,7 +326,7 @@ namespace IMAPAgent
 									// A duplicate name throws from ListDictionary.Add. It is
 									// logged and skipped so the remaining folders are still
 									// cached.
-									m_IMAPfolders.Add( (object) s, (object) s);
+									m_IMAPfolders.Add(s, s);
 								}
 								catch (Exception exe)
 								{
@@ -429,7 +429,7 @@ namespace IMAPAgent
 							oFolderHistory.Filters = m_CurFilters;
 							oFolderHistory.UIDValidity = sCurFolderUIDValidity;
 
-							oUserHistory.MailFolders[(object)MBDictEntry.Key] = (object)oFolderHistory;
+							oUserHistory.MailFolders[MBDictEntry.Key] = oFolderHistory;
 							
 							try
 							{
@@ -550,7 +550,7 @@ namespace IMAPAgent
 						}
 					}
 				}
-				oParser = new LumiSoft.Net.Mime.MimeParser((byte[])m_MsgHeader); 
+				oParser = new LumiSoft.Net.Mime.MimeParser(m_MsgHeader); 
 
 				LogThis.Log.LogThis(elogprofile.primary,"ProcessMsg: Message Subject line: " + oParser.Subject, eloglevel.verbose);
 			
@@ -1200,14 +1200,14 @@ namespace IMAPAgent
 			// already handled.
 			if (m_SplitAgentHeader.Length == 0) 
 			{
-				sHeader = "X-IMAP-Agent: " + m_User.Name + " " + Q(m_curFolder.ToUpper().ToString());
+				sHeader = "X-IMAP-Agent: " + m_User.Name + " " + Q(m_curFolder.ToUpper());
 			}
 			else
 			{
 				sHeader = ByteArrayToStr(this.m_SplitAgentHeader);
-				if (sHeader.ToString().IndexOf(Q(m_curFolder.ToUpper().ToString())) < 0) 
+				if (sHeader.IndexOf(Q(m_curFolder.ToUpper())) < 0) 
 				{
-					sHeader = sHeader + " " + Q(m_curFolder.ToUpper().ToString());
+					sHeader = sHeader + " " + Q(m_curFolder.ToUpper());
 				}
 			}
 			
