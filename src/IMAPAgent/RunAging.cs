@@ -53,7 +53,7 @@ namespace IMAPAgent
             {
                 ArrayList uids = new ArrayList();
                 ArrayList muids = new ArrayList();
-                int total,cnt,i;
+                int cnt;
                 int total_size=0;
                 int msg_size=0;
                 int msg_age=0;

@@ -180,7 +180,7 @@ namespace IMAPAgent
 				UserHistory oUserHistory; 
 
 				MBFolderHistory oFolderHistory;
-				string sCurFolderUIDValidity, tempStr;
+				string sCurFolderUIDValidity;
 				string strServerHeirarchy = "";    
 				string myReply;
 
@@ -356,12 +356,11 @@ namespace IMAPAgent
 						}
 						
 						dList.Clear();
-						Hashtable TempUIDs = oFolderHistory.UIDs;
 						if( UIDValidityMatch )
 						{
 							foreach( string s in NewUIDs.Values) 
 							{
-								if(TempUIDs[s] == null)
+								if(oFolderHistory.UIDs[s] == null)
 									dList.Add(s);
 							}
 						}
