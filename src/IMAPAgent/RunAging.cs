@@ -283,7 +283,7 @@ namespace IMAPAgent
         {
             try
             {
-                IMAP_Client m_Conn = new IMAP_Client();
+                IMAP_Client oConn = new IMAP_Client();
                 string tmpstr;
 
                 AgingPatterns tmpPatterns;
@@ -305,18 +305,18 @@ namespace IMAPAgent
                     Console.WriteLine (m.Length);
                 }
 
-                m_Conn.Connect("127.0.0.1",143);
-                m_Conn.Authenticate("demo.user","PASSWORD_PLACEHOLDER");
-                m_Conn.GetFolderSeparator();
-                m_Conn.GetSubscribedFolders();
-                m_Conn.SelectFolder("INBOX");
-                Console.WriteLine (m_Conn.m_response);
+                oConn.Connect("127.0.0.1",143);
+                oConn.Authenticate("demo.user","PASSWORD_PLACEHOLDER");
+                oConn.GetFolderSeparator();
+                oConn.GetSubscribedFolders();
+                oConn.SelectFolder("INBOX");
+                Console.WriteLine (oConn.m_response);
 
-                tmpstr=m_Conn.SelectedFolder;
-                Console.WriteLine(m_Conn.RecentMessagesCount);
-                Console.WriteLine(m_Conn.GetMessagesTotalSize());
-                Console.WriteLine(m_Conn.MessagesCount);
-                tmpstr = m_Conn.GetUIDs();
+                tmpstr=oConn.SelectedFolder;
+                Console.WriteLine(oConn.RecentMessagesCount);
+                Console.WriteLine(oConn.GetMessagesTotalSize());
+                Console.WriteLine(oConn.MessagesCount);
+                tmpstr = oConn.GetUIDs();
                 
                 r = new Regex("UID");
                 m = r.Match (tmpstr);
@@ -326,7 +326,7 @@ namespace IMAPAgent
                     Console.WriteLine (m.Value);
                     Console.WriteLine (m.Length);
                 }
-                m_Conn.Disconnect();
+                oConn.Disconnect();
             }
             catch (Exception ex)
             {

@@ -314,9 +314,9 @@ namespace IMAPAgent
 							// CopyMsg create a target folder only when it is absent. Names have
 							// surrounding backslashes and quotes trimmed so they compare with
 							// configured names.
-							string[] g = m_Conn.GetFolders();
+							string[] astrFolders = m_Conn.GetFolders();
 							m_IMAPfolders = new ListDictionary();
-							foreach (string individualFolder in g)
+							foreach (string individualFolder in astrFolders)
 							{
 								string s =  individualFolder.Trim(new Char[]{'\\'});
 								s = s.Trim(new Char[]{'"'});
@@ -451,9 +451,9 @@ namespace IMAPAgent
 				m_Conn.Disconnect();
 
 			}
-			catch (Exception api)
+			catch (Exception ex)
 			{
-				LogThis.Log.LogThis(elogprofile.primary,"ManageFolders: User(" + m_User.Logon + ") " + api.Message, eloglevel.info);
+				LogThis.Log.LogThis(elogprofile.primary,"ManageFolders: User(" + m_User.Logon + ") " + ex.Message, eloglevel.info);
 			}
 			m_Conn.Disconnect();
 		}
@@ -1321,8 +1321,8 @@ namespace IMAPAgent
 			MyHeader = new byte[1];
 			
 			string mystr = ByteArrayToStr(MsgHeader);
-			System.Text.RegularExpressions.Regex singleSpaceToLines = new System.Text.RegularExpressions.Regex("\r\n");
-			string[] header = singleSpaceToLines.Split(mystr);
+			System.Text.RegularExpressions.Regex lineSplitter = new System.Text.RegularExpressions.Regex("\r\n");
+			string[] header = lineSplitter.Split(mystr);
 
 			System.Collections.ArrayList singleHeaderString = new System.Collections.ArrayList();
 
