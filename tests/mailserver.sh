@@ -40,6 +40,9 @@ userdb {
 }
 CONF
 chown -R nobody:nogroup "$dir/mail"
+# Nothing answers on port 143, so a master.pid left by an earlier run is stale; its PID may belong to
+# another process by now, and dovecot would then refuse to start.
+rm -f "$dir/run/master.pid"
 # Its output goes to its log, so that no pipe of the caller stays open behind it.
 dovecot -c "$dir/dovecot.conf" </dev/null >/dev/null 2>&1
 for i in $(seq 50); do
